@@ -633,7 +633,7 @@ namespace Y3_Token_Dog
                 Console.WriteLine("建立链接...");
                 resultValue.date = DateTime.Now;
 
-                string SHost = "token.dogvendor.example";
+                string SHost = Environment.GetEnvironmentVariable("TOKEN_SERVER_HOST") ?? "token.dogvendor.example";
 
                 IPAddress SIP;
 
