@@ -119,10 +119,9 @@ namespace Y3_Token_Dog
                     {
                         Console.WriteLine("授权发生错误！错误内容：" + GetErrorsText((ErrorTypes)Convert.ToInt32(startres.value)));
                         Console.WriteLine("按d删除错误Token重新输入，按其他任意键退出...");
-                        int key = 68;
                         ConsoleKeyInfo input = Console.ReadKey(true);
 
-                        if (key == (int)input.Key)
+                        if (ConsoleKey.D == input.Key)
                         {
                             File.Delete(Savepathfile);
                             continue;
@@ -146,12 +145,11 @@ namespace Y3_Token_Dog
 
                     if (!GetMacAddress(ref tempConValue[2]))
                     {
-                        Console.WriteLine("授权发生错误！错误内容：" + GetErrorsText((ErrorTypes)Convert.ToInt32(ErrorTypes.CPUIDIsBad)));
+                        Console.WriteLine("授权发生错误！错误内容：" + GetErrorsText(ErrorTypes.CPUIDIsBad));
                         Console.WriteLine("按d删除错误Token重新输入，按其他任意键退出...");
-                        int key = 68;
                         ConsoleKeyInfo input = Console.ReadKey(true);
 
-                        if (key == (int)input.Key)
+                        if (ConsoleKey.D == input.Key)
                         {
                             File.Delete(Savepathfile);
                             continue;
