@@ -30,9 +30,9 @@ namespace Y3_Token_Dog
         {
             public static string Encrypt(ResultValue resultValue)
             {
-                string Kry = "XXXX" + resultValue.appid.ToString();
-                byte[] rbKey = Encoding.ASCII.GetBytes(Kry.Substring(0, 8));
-                byte[] rbIV = Encoding.ASCII.GetBytes(Kry.Insert(0, "q").Substring(0, 8));
+                string key = "XXXX" + resultValue.appid.ToString();
+                byte[] rbKey = Encoding.ASCII.GetBytes(key.Substring(0, 8));
+                byte[] rbIV = Encoding.ASCII.GetBytes(key.Insert(0, "q").Substring(0, 8));
                 DESCryptoServiceProvider descsp = new DESCryptoServiceProvider();
                 using (var msEncrypt = new MemoryStream())
                 {
@@ -51,9 +51,9 @@ namespace Y3_Token_Dog
 
             public static ResultValue Decrypt(ResultValue resultValue)
             {
-                string  Kry = "XXXX" + resultValue.appid.ToString(); 
-                byte[] rbKey = Encoding.ASCII.GetBytes(Kry.Substring(0, 8));
-                byte[] rbIV = Encoding.ASCII.GetBytes(Kry.Insert(0,"q").Substring(0, 8));
+                string  key = "XXXX" + resultValue.appid.ToString(); 
+                byte[] rbKey = Encoding.ASCII.GetBytes(key.Substring(0, 8));
+                byte[] rbIV = Encoding.ASCII.GetBytes(key.Insert(0,"q").Substring(0, 8));
                 DESCryptoServiceProvider descsp = new DESCryptoServiceProvider();
 
 
