@@ -178,11 +178,8 @@ namespace Y3_Token_Dog
 
                     }
 
-                    int TargetPort = _SavePort;
-
-                    IPAddress TargetIP = IPAddress.Any;
                     ReceiveSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    ReceiveSocket.Bind(new IPEndPoint(TargetIP, TargetPort));
+                    ReceiveSocket.Bind(new IPEndPoint(IPAddress.Any, _SavePort));
                     ReceiveSocket.Listen(20);
 
 
